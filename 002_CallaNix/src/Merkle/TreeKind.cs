@@ -11,6 +11,9 @@ namespace CallaNix.Merkle;
 /// </remarks>
 public enum TreeKind
 {
+    /// <summary>Unset sentinel — not a valid wire value.</summary>
+    None = 0,
+
     /// <summary>Arbre <c>scope</c> : les items condensés par H(salt || identité stable UTF-8).</summary>
     Scope = 1,
 
@@ -24,8 +27,8 @@ public enum TreeKind
 public static class TreeKindNames
 {
     /// <summary>
-    /// default(TreeKind) is 0, which no member carries. An unset or cast kind is therefore rejected
-    /// here.
+    /// default(TreeKind) is None, which has no wire name. An unset or cast kind is therefore
+    /// rejected here.
     /// </summary>
     public static string Of(TreeKind kind) => kind switch
     {
