@@ -11,7 +11,7 @@ namespace CallaNix.Package;
 ///
 /// Le trousseau cesse d'être <b>nu</b> quand la racine de confiance signe
 /// son <b>condensé de contenu effectif</b>. Seul le verdict ferme est
-/// <see cref="KeyringTrust.SignedRootChecked"/>, qui, confronté à
+/// <see cref="KeyringTrust.Anchored"/>, qui, confronté à
 /// l'empreinte de racine fixée hors bande, établit sa provenance —
 /// jamais sa validité.
 /// </summary>

@@ -40,7 +40,7 @@ public static class KeyringReader
     /// <b>d'empreinte de racine non vérifiée</b>.</param>
     /// <returns>La confiance, la racine affirmée (si elle est lisible), son
     /// empreinte, le nombre d'entrées valides et un détail —
-    /// <see cref="KeyringTrust.SignedRootChecked"/> uniquement lors de la
+    /// <see cref="KeyringTrust.Anchored"/> uniquement lors de la
     /// correspondance scellement–contenu et de la correspondance avec
     /// l'empreinte de racine fixée, qui tient lieu de provenance pour
     /// l'outillage hors ligne — jamais une validité à elle seule.</returns>
@@ -137,7 +137,7 @@ public static class KeyringReader
         // trailing spaces still matches the lowercase fingerprint.
         var pinned = string.Equals(fingerprint, expectedRootFingerprintHex.Trim(), StringComparison.OrdinalIgnoreCase);
         return new KeyringInspection(
-            pinned ? KeyringTrust.SignedRootChecked : KeyringTrust.SignedRootRejected,
+            pinned ? KeyringTrust.Anchored : KeyringTrust.SignedRootMismatch,
             attest.RootKid,
             fingerprint,
             count,
