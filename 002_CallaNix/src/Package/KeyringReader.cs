@@ -191,7 +191,7 @@ public static class KeyringReader
         ArgumentNullException.ThrowIfNull(packageUtf8);
 
         var kid = PackageVerifier.DeclaredSealKeyId(packageUtf8);
-        return kid is null
+        return string.IsNullOrWhiteSpace(kid)
             ? new KeyringLookup(null, KeyringOutcome.PackageNamesNoKey, null)
             : ResolveKid(keyringUtf8, kid);
     }
