@@ -560,7 +560,7 @@ public static partial class PackageVerifier
       // Obj and Str return null for anything missing, so only parsing can throw here.
       return Str(Obj(Obj(CanonicalJson.Parse(package), "sealing"), "seal"), "keyId");
     }
-    catch (Exception ex) when (ex is FormatException or InvalidCastException)
+    catch (Exception ex) when (ex is FormatException or InvalidCastException or JsonException)
     {
       // Sans forme de paquet il n'y a pas d'identifiant à lire, et le vérifieur rend son verdict.
       return null;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using CallaNix.Canonical;
 
 namespace CallaNix.Package;
 
@@ -34,6 +35,26 @@ public sealed record SealingStatement(
         _ => throw new ArgumentOutOfRangeException(nameof(state), state,
             "Un paquet déclare son état probant."),
     };
+
+    /// <summary>
+    /// Bloc <c>sealing</c> d'un paquet. Keys are set in alphabetical order; the seal's fields go in
+    /// a <c>seal</c> object, written only for a sealed statement.
+    /// </summary>
+    public CanonicalObject ToCanonical() => new CanonicalObject()
+        .Set("anchoredAt", AnchoredAt)
+        .Set("chainDomain", ChainDomain)
+        .Set("chainRank", ChainRank)
+        .Set("seal", State != SealingState.Sealed ? null : new CanonicalObject()
+            .Set("algorithm", SealAlgorithm)
+            .Set("headHash", HeadHash)
+            .Set("keyId", SealKeyId)
+            .Set("namespace", SealNamespace)
+            .Set("reference", SealReference)
+            .Set("sealedAt", SealedAt)
+            .Set("sealedHead", SealedHead)
+            .Set("signature", SealSignature))
+        .Set("segmentId", SegmentId)
+        .Set("state", NameOf(State));
 
     /// <summary>Ce que la signature scelle : domaine explicite, graine de chaîne et sceau.</summary>
     public static string CoveragePayload(string sealNamespace, string digest, string segment,
