@@ -60,8 +60,8 @@ public static partial class PackageVerifier
     return failure is null;
   }
 
-  /// <summary>Instant RFC 3339 tel que l'écrit <see cref="CanonicalValue.FormatInstant"/>, ou null.</summary>
+  /// <summary>Instant RFC 3339 d'un membre, ou null s'il est absent ou illisible.</summary>
   static DateTimeOffset? Instant(CanonicalObject? parent, string name) =>
-    DateTimeOffset.TryParseExact(Str(parent, name), "yyyy-MM-dd'T'HH:mm:ss.ffffff'Z'", CultureInfo.InvariantCulture,
-      DateTimeStyles.AssumeUniversal, out DateTimeOffset instant) ? instant : null;
+    DateTimeOffset.TryParse(Str(parent, name), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal,
+      out DateTimeOffset instant) ? instant : null;
 }
