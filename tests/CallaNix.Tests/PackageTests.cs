@@ -34,7 +34,7 @@ public class PackageTests
             var verdict = PackageVerifier.Verify(package);
             Assert.True(verdict.IsValid, string.Join("; ", verdict.Checks.Where(c => !c.Passed)));
         }
-        Assert.Equal(digest, PackageVerifier.Verify(packages[1], digest.ToUpperInvariant()).Digest);
+        Assert.True(PackageVerifier.Verify(packages[1], digest.ToUpperInvariant()).IsValid);
     }
 
     [Fact]
