@@ -57,6 +57,15 @@ public class PackageTests
     }
 
     [Fact]
+    public async Task AProofSchemaOutOfRangeGivesAVerdict()
+    {
+        var manifest = await ManifestAsync();
+        var package = PackageAssembler.Ponctual(manifest, Prove(manifest, TreeKind.Scope, 0), SealingStatement.Unanchored);
+        Member(package, "proof").Set("schema", long.MaxValue);
+        Assert.False(Passed(PackageVerifier.Verify(package.ToBytes()), "format"));
+    }
+
+    [Fact]
     public async Task SealSignatureIsCheckedOnlyWithTheSignersKey()
     {
         var manifest = await ManifestAsync();

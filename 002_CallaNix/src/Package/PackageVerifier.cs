@@ -155,7 +155,7 @@ public static partial class PackageVerifier
       sealSignatureChecked = CheckSealingState(checks, Obj(package, "sealing"), sealingState, digest, sealKey);
     }
     catch (Exception ex) when (ex is FormatException or InvalidCastException or ArgumentException
-      or InvalidOperationException)
+      or InvalidOperationException or OverflowException)
     {
       // Un paquet mal formé n'échoue jamais en levant : il produit un verdict.
       checks.Add(new VerificationCheck("format", false, ex.Message));
