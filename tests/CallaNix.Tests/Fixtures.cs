@@ -121,8 +121,6 @@ static class Fixtures
 
     public static string Leaf(string seed) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(seed)));
 
-    public static CanonicalObject Parse(byte[] package) => CanonicalJson.Parse(package);
-
     public static CanonicalObject Member(CanonicalObject parent, string name) => (CanonicalObject)parent.Members[name];
 
     public static bool Passed(PackageVerdict verdict, string check) => verdict.Checks.Single(c => c.Name == check).Passed;

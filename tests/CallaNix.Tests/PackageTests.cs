@@ -43,9 +43,9 @@ public class PackageTests
         var manifest = await ManifestAsync();
         byte[] original = await CompleteAsync(manifest);
 
-        var decision = Parse(original);
+        var decision = CanonicalJson.Parse(original);
         ((CanonicalObject)((CanonicalArray)decision.Members["decisions"]).Items[0]).Set("verdict", "révoquer");
-        var swapped = Parse(original);
+        var swapped = CanonicalJson.Parse(original);
         Member(swapped, "salts").Set("scope", Member(swapped, "salts").Members["decisions"]);
 
         var changedDecision = PackageVerifier.Verify(decision.ToBytes());
@@ -73,7 +73,7 @@ public class PackageTests
         using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         byte[] Altered(string member, string value)
         {
-            var altered = Parse(package);
+            var altered = CanonicalJson.Parse(package);
             Member(Member(altered, "sealing"), "seal").Set(member, value);
             return altered.ToBytes();
         }
@@ -102,11 +102,11 @@ public class PackageTests
     public async Task SealingBlockMustProveItsDeclaredState()
     {
         var manifest = await ManifestAsync();
-        var sealedWithoutReference = Parse(await CompleteAsync(manifest));
+        var sealedWithoutReference = CanonicalJson.Parse(await CompleteAsync(manifest));
         Member(Member(sealedWithoutReference, "sealing"), "seal").Set("reference", (CanonicalValue?)null);
-        var unknownState = Parse(await CompleteAsync(manifest));
+        var unknownState = CanonicalJson.Parse(await CompleteAsync(manifest));
         Member(unknownState, "sealing").Set("state", "scellé");
-        var missing = Parse(await CompleteAsync(manifest));
+        var missing = CanonicalJson.Parse(await CompleteAsync(manifest));
         missing.Set("sealing", (CanonicalValue?)null);
 
         foreach (var package in new[] { sealedWithoutReference, unknownState, missing })
