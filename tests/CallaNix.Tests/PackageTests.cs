@@ -104,12 +104,14 @@ public class PackageTests
         var manifest = await ManifestAsync();
         var sealedWithoutReference = CanonicalJson.Parse(await CompleteAsync(manifest));
         Member(Member(sealedWithoutReference, "sealing"), "seal").Set("reference", (CanonicalValue?)null);
+        var unsigned = CanonicalJson.Parse(await CompleteAsync(manifest));
+        Member(Member(unsigned, "sealing"), "seal").Set("signature", (CanonicalValue?)null);
         var unknownState = CanonicalJson.Parse(await CompleteAsync(manifest));
         Member(unknownState, "sealing").Set("state", "scellé");
         var missing = CanonicalJson.Parse(await CompleteAsync(manifest));
         missing.Set("sealing", (CanonicalValue?)null);
 
-        foreach (var package in new[] { sealedWithoutReference, unknownState, missing })
+        foreach (var package in new[] { sealedWithoutReference, unsigned, unknownState, missing })
             Assert.False(Passed(PackageVerifier.Verify(package.ToBytes()), "sealing"));
         var verdict = PackageVerifier.Verify(sealedWithoutReference.ToBytes(), null, Key(Signer));
         Assert.False(Passed(verdict, "seal"));

@@ -89,13 +89,13 @@ public sealed record SealingStatement(
                 chainRank, anchoredAt, sealReference, sealedAt,
                 sealSignature, sealAlgorithm, sealKeyId, sealedHead, headHash, sealNamespace);
         }
-        // A "sealed" record with a reference and time, but with any signature field missing, still
-        // reads as Sealed. All signature fields are dropped, so partial signature data is never
-        // carried.
+        // A "sealed" record with a reference and time, but with any signature field missing, falls
+        // back to Anchored: without a signature there is no seal to verify. All signature fields
+        // are dropped, so partial signature data is never carried.
         if (anchorState == "sealed" &&
             sealReference is { Length: > 0 } && sealedAt is not null)
         {
-            return new SealingStatement(SealingState.Sealed, chainDomain, segmentId,
+            return new SealingStatement(SealingState.Anchored, chainDomain, segmentId,
                 chainRank, anchoredAt, sealReference, sealedAt);
         }
         // "sealed" without both a reference and a seal time falls back to Anchored. The chain
