@@ -37,6 +37,7 @@ public sealed class ArtifactCheckTests : IDisposable
         string keys = Write("trousseau.json", Keyring([Entry("sceau-1", seal)], root));
         string changed = Write("modifié.json", Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(bytes).Replace("maintenir", "révoquer")));
         string notJson = Write("illisible.json", [1, 2, 3]);
+        string halfChar = Write("demi-caractère.json", Encoding.UTF8.GetBytes("""{"kind":"complete","note":"\ud800"}"""));
 
         Assert.Equal(ArtifactCheck.Valid, Run(package, digest).Code);
         var anchored = Run(package, digest, "--keys", keys, "--root", Fingerprint(root));
@@ -45,6 +46,8 @@ public sealed class ArtifactCheckTests : IDisposable
         Assert.Equal(ArtifactCheck.Refused, Run(changed).Code);
         Assert.Equal(ArtifactCheck.Refused, Run(notJson).Code);
         Assert.Equal(ArtifactCheck.Refused, Run(notJson, "--keys", keys).Code);
+        Assert.Equal(ArtifactCheck.Refused, Run(halfChar).Code);
+        Assert.Equal(ArtifactCheck.Refused, Run(halfChar, "--keys", keys).Code);
         Assert.Equal(ArtifactCheck.Refused, Run(package, "--keys", keys, "--root", Fingerprint(seal)).Code);
         var usage = Run();
         Assert.Equal(ArtifactCheck.Usage, usage.Code);

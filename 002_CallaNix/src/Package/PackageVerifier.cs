@@ -61,7 +61,7 @@ public static partial class PackageVerifier
     // "format" check.
     try
     { package = CanonicalJson.Parse(packageUtf8); }
-    catch (Exception ex) when (ex is FormatException or JsonException)
+    catch (Exception ex) when (ex is FormatException or JsonException or InvalidOperationException)
     {
       checks.Add(new VerificationCheck("format", false, ex.Message));
       return new PackageVerdict(false, "unknown", "unknown", null, checks);
@@ -560,7 +560,8 @@ public static partial class PackageVerifier
       // Obj and Str return null for anything missing, so only parsing can throw here.
       return Str(Obj(Obj(CanonicalJson.Parse(package), "sealing"), "seal"), "keyId");
     }
-    catch (Exception ex) when (ex is FormatException or InvalidCastException or JsonException)
+    catch (Exception ex) when (ex is FormatException or InvalidCastException or JsonException
+      or InvalidOperationException)
     {
       // Sans forme de paquet il n'y a pas d'identifiant à lire, et le vérifieur rend son verdict.
       return null;
